@@ -15,6 +15,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using PatchJson;
 using Path = System.IO.Path;
 
 namespace LauncherV2;
@@ -530,6 +531,30 @@ public partial class MainWindow : Window
             // / 6 = 87.5.
             SetProgress(80 + (15d * applied / files.Count));
             PatchStatusText.Text = $"Instalando archivo {applied}/{files.Count}";
+        }
+    }
+
+    /// <summary>
+    /// Tries DownloadFileAsync up to MaxDownloadAttempts times. The last try's exception propagates,
+    /// so the parallel download fails and nothing is moved into place.
+    /// </summary>
+    private async Task DownloadFileWithRetryAsync(
+        PatchManifest manifest,
+        PatchFileEntry file,
+        string stagingRoot,
+        IProgress<long> progress,
+        CancellationToken cancellationToken)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await DownloadFileAsync(manifest, file, stagingRoot, progress, cancellationToken);
+                return;
+            }
+            catch when (attempt < MaxDownloadAttempts)
+            {
+            }
         }
     }
 

@@ -5,6 +5,6 @@ namespace PatchJson;
 
 [JsonSerializable(typeof(PatchManifest))]
 [JsonSerializable(typeof(PatchNotesDocument))]
-internal partial class PatchJsonContext : JsonSerializerContext
+internal partial class LauncherJsonContext : JsonSerializerContext
 {
 }
