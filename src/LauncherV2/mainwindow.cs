@@ -456,6 +456,13 @@ public partial class MainWindow : Window
                 "Cierra Nova Online completamente — también la ventana de autenticación, no la de dentro del juego — antes de aplicar la actualización (se va a reemplazar el cliente actual).");
         }
 
+        // These names are never overwritten by a patch. Every target is checked here, before any
+        // download or move, so a refused patch leaves the install folder as it was.
+        if (files.Any(file => IsClientExecutable(ResolveInstallPath(file.Path))))
+        {
+            throw new InvalidOperationException("El parche no incluye ni reemplaza el ejecutable principal.");
+        }
+
         var totalBytes = files.Sum(file => file.Size);
         // Disk space is checked against the sum of the manifest sizes before anything is written.
         EnsureDiskSpace(totalBytes);
@@ -513,13 +520,6 @@ public partial class MainWindow : Window
         {
             var targetPath = ResolveInstallPath(file.Path)
                              ?? throw new InvalidOperationException("Ruta de archivo inválida en el parche: " + file.Path);
-
-            // These names are never overwritten by a patch. Files earlier in the list have already
-            // been moved by the time this throws.
-            if (IsClientExecutable(targetPath))
-            {
-                throw new InvalidOperationException("El parche no incluye ni reemplaza el ejecutable principal.");
-            }
 
             var sourcePath = ResolveStagingPath(stagingRoot, file.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
