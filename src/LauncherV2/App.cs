@@ -10,17 +10,17 @@ public partial class App : Application
     {
         // Catches failures on non-interface threads; these cannot be marked handled, so only
         // logging is possible before the process ends.
-        AppDomain.CurrentDomain.UnhandledException += delegate(object _, UnhandledExceptionEventArgs e)
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
             if (e.ExceptionObject is Exception ex)
             {
                 LogCrash(ex);
             }
         };
-        base.DispatcherUnhandledException += delegate(object _, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+        DispatcherUnhandledException += (_, e) =>
         {
             LogCrash(e.Exception);
-            MessageBox.Show(e.Exception.Message, Strings.General_Error, MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show(e.Exception.Message, Strings.General_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             // Marking the exception handled stops WPF from tearing the process down, so the
             // launcher keeps running after the user dismisses the box.
             e.Handled = true;
