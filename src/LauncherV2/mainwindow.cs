@@ -754,7 +754,7 @@ public partial class MainWindow : Window
     {
         var fileName = Path.GetFileName(path);
         // The check is by file name in any folder, case-insensitive.
-        return string.Equals(fileName, "ClientVortice.exe", StringComparison.OrdinalIgnoreCase)
+        return string.Equals(fileName, ClientExecutableName, StringComparison.OrdinalIgnoreCase)
                || string.Equals(fileName, "HEngine.dll", StringComparison.OrdinalIgnoreCase)
                || string.Equals(fileName, "Launcher.exe", StringComparison.OrdinalIgnoreCase)
                || string.Equals(fileName, "Nova Patcher.exe", StringComparison.OrdinalIgnoreCase);
